@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace CaltaDex;
+
+public partial class App : Application
+{
+}

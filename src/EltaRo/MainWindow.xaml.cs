@@ -12,14 +12,18 @@ namespace CaltaDex;
 
 public partial class MainWindow : Window
 {
-    private const string StatusUrl =
-        "https://launcher-server.example/launcher-status.php";
+    private static readonly string ServerUrl =
+        Environment.GetEnvironmentVariable("ELTARO_SERVER") ??
+        "https://launcher-server.example";
 
-    private const string ManifestUrl =
-        "https://launcher-server.example/launcher/manifest.json";
+    private static readonly string StatusUrl =
+        ServerUrl + "/launcher-status.php";
 
-    private const string LauncherVersionUrl =
-        "https://launcher-server.example/launcher/launcher-version.json";
+    private static readonly string ManifestUrl =
+        ServerUrl + "/launcher/manifest.json";
+
+    private static readonly string LauncherVersionUrl =
+        ServerUrl + "/launcher/launcher-version.json";
 
     private static readonly HttpClient httpClient = new()
     {

@@ -1,0 +1,4 @@
+{
+  "online": true,
+  "players": 3
+}
